@@ -572,12 +572,17 @@ namespace KBpMejfeBD
 
         /// <summary>
         /// The arguments are kept so that InicializaServer can build an identical channel later.
-        /// Calling this again replaces com but does not close the previous channel.
+        /// Calling this again aborts the previous channel, which may be lost already, before it
+        /// replaces com.
         /// </summary>
         public void Set_Appserver(string valueA, string valueB)
         {
             g_valueA = valueA;
             g_valueB = valueB;
+            if (com != null)
+            {
+                ((IClientChannel)com).Abort();
+            }
             com = new ServiceWrapper<IKBpMejfeWCF>(valueA, valueB).Channel;
         }
 

@@ -1,7 +1,9 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Runtime.InteropServices;
+using System.ServiceModel;
 using Xunit;
 
 namespace KBpMejfeBD.Tests
@@ -15,8 +17,12 @@ namespace KBpMejfeBD.Tests
         }
 
         [Fact]
-        public void Dispose_closes_the_channel()
+        public void Set_Appserver_again_and_Dispose_close_the_channel()
         {
+            FieldInfo com = typeof(ServerBridge).GetField("com", BindingFlags.NonPublic | BindingFlags.Instance);
+            ICommunicationObject previous = (ICommunicationObject)com.GetValue(Bridge);
+            Bridge.Set_Appserver("localhost", Port.ToString());
+            Assert.Equal(CommunicationState.Closed, previous.State);
             Bridge.Dispose();
             object dataOut;
             Assert.Throws<COMException>(() => Bridge.Generic(new object[] { 1 }, out dataOut));
