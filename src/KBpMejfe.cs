@@ -17,7 +17,7 @@ namespace KBpMejfeBD
     public interface IServerBridge
     {
 
-        void Set_Appserver(string valueA, string valueB);
+        void Set_Appserver(string host, string port);
         int ProgramLogin(
             object p_data_in, 
             out object p_data_out, 
@@ -63,8 +63,8 @@ namespace KBpMejfeBD
         private object g_data_in = null;
         private object g_data_out = null;
         private string g_Txterror = null;
-        private string g_valueA = null;
-        private string g_valueB = null;
+        private string g_host = null;
+        private string g_port = null;
 		
 		/// <summary>
 		/// Text shown to the COM client when a call ends with a timeout or communication failure
@@ -563,7 +563,7 @@ namespace KBpMejfeBD
         /// </summary>
         private void InicializaServer()
         {
-            Set_Appserver(g_valueA, g_valueB);
+            Set_Appserver(g_host, g_port);
             if (ProgramLogin(g_data_in, out g_data_out, out g_Txterror) == 1)
             {
                 throw new COMException(g_Txterror);
@@ -575,15 +575,15 @@ namespace KBpMejfeBD
         /// Calling this again aborts the previous channel, which may be lost already, before it
         /// replaces com.
         /// </summary>
-        public void Set_Appserver(string valueA, string valueB)
+        public void Set_Appserver(string host, string port)
         {
-            g_valueA = valueA;
-            g_valueB = valueB;
+            g_host = host;
+            g_port = port;
             if (com != null)
             {
                 ((IClientChannel)com).Abort();
             }
-            com = new ServiceWrapper<IKBpMejfeWCF>(valueA, valueB).Channel;
+            com = new ServiceWrapper<IKBpMejfeWCF>(host, port).Channel;
         }
 
         private void OnChannelFaulted(object sender, EventArgs e)

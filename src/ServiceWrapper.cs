@@ -8,16 +8,16 @@ using System.ServiceModel.Description;
 namespace KactusDiscovery
 {
     /// <summary>
-    /// Creates the session channel to the service T. valueA is the service's host and valueB its
-    /// port; the address is net.tcp://{valueA}:{valueB}/{T's name without its leading I}.
+    /// Creates the session channel to the service T at net.tcp://{host}:{port}/{T's name without its
+    /// leading I}.
     /// </summary>
     public class ServiceWrapper<T>
     {
-        public ServiceWrapper(string valueA, string valueB)
+        public ServiceWrapper(string host, string port)
         {
             ChannelFactory<T> factory = new ChannelFactory<T>(
                 new NetTcpBinding(SecurityMode.None),
-                new EndpointAddress("net.tcp://" + valueA + ":" + valueB + "/" + typeof(T).Name.Substring(1)));
+                new EndpointAddress("net.tcp://" + host + ":" + port + "/" + typeof(T).Name.Substring(1)));
             KnownTypesBehavior.ApplyTo(factory.Endpoint);
             Channel = factory.CreateChannel();
         }
