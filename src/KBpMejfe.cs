@@ -113,7 +113,7 @@ namespace KBpMejfeBD
             // one-element array because the service expects object[].
             if (CommandText == null) CommandText = "";
             if (Params is DBNull) Params = "";
-            object[] prm = Params is object[] && !(Params is DBNull) ? (object[])Params : new object[] { Params };
+            object[] prm = Params is object[] ? (object[])Params : new object[] { Params };
 
             try
             {
@@ -436,8 +436,7 @@ namespace KBpMejfeBD
             try
             {
                 object[] data_in = (object[])pDataIN;
-                int rt = com.GenerarRMT(data_in);
-                return rt;
+                return com.GenerarRMT(data_in);
             }
             catch (FaultException exception)
             {
