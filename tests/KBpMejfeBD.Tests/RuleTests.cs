@@ -4,7 +4,7 @@ using Xunit;
 
 namespace KBpMejfeBD.Tests
 {
-    /// <summary>R1: a lost session is rebuilt with the last connection and login, then retried.</summary>
+    /// <summary>A lost session is rebuilt with the last connection and login, then retried.</summary>
     public class ReconnectTests : BridgeTest
     {
         public ReconnectTests() : base(8742)
@@ -51,7 +51,7 @@ namespace KBpMejfeBD.Tests
         }
     }
 
-    /// <summary>R2: faults and lost sessions reach the caller as COMException.</summary>
+    /// <summary>Faults and lost sessions reach the caller as COMException.</summary>
     public class ErrorTests : BridgeTest
     {
         public ErrorTests() : base(8743)
